@@ -187,7 +187,7 @@ internal class SetupForm : Form
 
     /// <summary>
     /// Writes the Start menu shortcut through the WScript.Shell COM object. If that ProgID is not
-    /// registered, the step is skipped silently.
+    /// registered, or the runtime has no COM at all, the step is skipped silently.
     /// </summary>
     private static void Shortcut(string appDir)
     {
@@ -195,7 +195,8 @@ internal class SetupForm : Form
         dynamic shortcut = null;
         try
         {
-            Type t = Type.GetTypeFromProgID("WScript.Shell");
+            Type t;
+            try { t = Type.GetTypeFromProgID("WScript.Shell"); } catch (NotImplementedException) { return; }
             if (t == null) return;
             shell = Activator.CreateInstance(t);
             shortcut = shell.CreateShortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "FocusVeil.lnk"));
