@@ -166,9 +166,13 @@ public class SetupTests
         Assert.Equal(Quoted(dir), Value(RunKey, "FocusVeil"));
         Assert.Equal(dir, Value(UninstallKey, "InstallLocation"));
         Assert.False(Directory.Exists(old));
-        // Mono lists the started app as mono, so it is found by its command line.
-        string app = Directory.GetDirectories("/proc").Where(p => File.Exists(p + "/cmdline"))
-            .FirstOrDefault(p => File.ReadAllText(p + "/cmdline").Replace('\0', ' ').Contains(Path.Combine(dir, "FocusVeil.exe") + " --settings"));
+        // Mono lists the started app as mono, so it is found by its command line; a process may end
+        // while the list is read (the helper it starts exits at once here).
+        string app = Directory.GetDirectories("/proc").FirstOrDefault(p =>
+        {
+            try { return File.ReadAllText(p + "/cmdline").Replace('\0', ' ').Contains(Path.Combine(dir, "FocusVeil.exe") + " --settings"); }
+            catch (IOException) { return false; }
+        });
         Assert.NotNull(app);
         Process.GetProcessById(int.Parse(Path.GetFileName(app))).Kill();
     }
