@@ -186,6 +186,27 @@ internal class SetupForm : Form
     }
 
     /// <summary>
+    /// Deletes from dir only the files that the payload puts there, then the folders that this
+    /// leaves empty, so that other files in a shared folder, or a new install inside it, stay.
+    /// </summary>
+    private static void RemovePayload(string dir)
+    {
+        List<string> folders = new List<string>();
+        using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("FocusVeil.Payload"))
+        using (ZipArchive archive = new ZipArchive(stream, ZipArchiveMode.Read))
+            foreach (ZipArchiveEntry entry in archive.Entries)
+            {
+                string target = Path.Combine(dir, entry.FullName);
+                if (!string.IsNullOrEmpty(entry.Name) && File.Exists(target)) File.Delete(target);
+                folders.Add(Path.GetDirectoryName(target));
+            }
+        // Deepest first, so that a subfolder is gone before its parent is tried.
+        folders.Sort((a, b) => b.Length.CompareTo(a.Length));
+        foreach (string folder in folders)
+            if (Directory.Exists(folder) && Directory.GetFileSystemEntries(folder).Length == 0) Directory.Delete(folder);
+    }
+
+    /// <summary>
     /// Writes the Start menu shortcut through the WScript.Shell COM object. If that ProgID is not
     /// registered, or the runtime has no COM at all, the step is skipped silently.
     /// </summary>
@@ -324,12 +345,12 @@ internal class SetupForm : Form
             RegisterInstall(appDir);
             if (!string.IsNullOrWhiteSpace(oldInstallDir))
             {
-                // The old folder is deleted only after the new copy and registry entries are
-                // written, so a failure before this point leaves it in place.
-                string oldFull = Path.GetFullPath(oldInstallDir).TrimEnd('\\');
-                string newFull = appDir.TrimEnd('\\');
+                // The old install's files are deleted only after the new copy and registry entries
+                // are written, so a failure before this point leaves them in place.
+                string oldFull = Path.GetFullPath(oldInstallDir).TrimEnd(Path.DirectorySeparatorChar);
+                string newFull = appDir.TrimEnd(Path.DirectorySeparatorChar);
                 if (!string.Equals(oldFull, newFull, StringComparison.OrdinalIgnoreCase))
-                    try { if (Directory.Exists(oldInstallDir)) Directory.Delete(oldInstallDir, true); } catch { }
+                    try { if (Directory.Exists(oldInstallDir)) RemovePayload(oldInstallDir); } catch { }
             }
             string launcher = Path.Combine(appDir, "FocusVeil.exe");
             if (!File.Exists(launcher)) throw new Exception("主程序安装失败。");

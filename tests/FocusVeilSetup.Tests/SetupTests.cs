@@ -133,48 +133,63 @@ public class SetupTests
     [Fact]
     public void WindowInstallNeedsEulaAndFolderThenInstallsAndStartsTheApp()
     {
-        string old = NewFolder(), dir = Path.Combine(NewFolder(), "FocusVeil");
-        Register(old, false);
+        // The earlier install holds a file of the user's, and the new folder is chosen inside it.
+        string old = NewFolder(), dir = Path.Combine(old, "FocusVeil");
+        Assert.Equal(0, Main("--silent", "--install-dir=" + old));
+        File.WriteAllText(Path.Combine(old, "notes.txt"), "");
         List<string> shown = new List<string>();
         using (Timer closer = new Timer { Interval = 200 })
-        using (SetupForm form = new SetupForm())
         {
-            // Each message box the form opens is read and closed, which ends its MessageBox.Show.
+            // Each message box the forms open is read and closed, which ends its MessageBox.Show.
             closer.Tick += delegate
             {
-                foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f != form).ToArray()) { shown.Add(Field<string>(box, "msgbox_text")); box.Close(); }
+                foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => !(f is SetupForm)).ToArray()) { shown.Add(Field<string>(box, "msgbox_text")); box.Close(); }
             };
             closer.Start();
-            form.Show();
-            Button install = Field<Button>(form, "installButton");
-            Assert.False(install.Enabled);
-            Field<CheckBox>(form, "eulaBox").Checked = true;
-            Assert.True(install.Enabled);
+            using (SetupForm form = new SetupForm())
+            {
+                form.Show();
+                Button install = Field<Button>(form, "installButton");
+                Assert.False(install.Enabled);
+                Field<CheckBox>(form, "eulaBox").Checked = true;
+                Assert.True(install.Enabled);
 
-            Field<TextBox>(form, "pathBox").Text = "";
-            install.PerformClick();
-            Assert.Equal(new[] { "请选择有效的安装目录。" }, shown);
-            Assert.Equal(old, Value(UninstallKey, "InstallLocation"));
+                Field<TextBox>(form, "pathBox").Text = "";
+                install.PerformClick();
+                Assert.Equal(new[] { "请选择有效的安装目录。" }, shown);
+                Assert.Equal(old, Value(UninstallKey, "InstallLocation"));
 
-            Field<TextBox>(form, "pathBox").Text = dir;
-            Field<CheckBox>(form, "startupBox").Checked = true;
-            install.PerformClick();
-            Assert.Equal(2, shown.Count);
-            Assert.StartsWith("FocusVeil 1.0.3 已安装。", shown[1]);
+                Field<TextBox>(form, "pathBox").Text = dir;
+                Field<CheckBox>(form, "startupBox").Checked = true;
+                install.PerformClick();
+                Assert.Equal(2, shown.Count);
+                Assert.StartsWith("FocusVeil 1.0.3 已安装。", shown[1]);
+            }
+            Assert.Equal(dir, Value(UninstallKey, "InstallLocation"));
+            // Only the earlier install's own files leave its folder.
+            Assert.False(Directory.Exists(Path.Combine(old, "LEGAL")));
+            Assert.True(File.Exists(Path.Combine(old, "notes.txt")));
+            // The same folder written with a trailing separator is no other folder.
+            using (SetupForm form = new SetupForm())
+            {
+                form.Show();
+                Field<CheckBox>(form, "eulaBox").Checked = true;
+                Field<TextBox>(form, "pathBox").Text = dir + Path.DirectorySeparatorChar;
+                Field<Button>(form, "installButton").PerformClick();
+                Assert.StartsWith("FocusVeil 1.0.3 已安装。", shown[2]);
+            }
         }
         foreach (string file in PayloadFiles) Assert.True(File.Exists(Path.Combine(dir, file)), file);
         Assert.Equal(Quoted(dir), Value(RunKey, "FocusVeil"));
-        Assert.Equal(dir, Value(UninstallKey, "InstallLocation"));
-        Assert.False(Directory.Exists(old));
         // Mono lists the started app as mono, so it is found by its command line; a process may end
         // while the list is read (the helper it starts exits at once here).
-        string app = Directory.GetDirectories("/proc").FirstOrDefault(p =>
+        string[] apps = Directory.GetDirectories("/proc").Where(p =>
         {
             try { return File.ReadAllText(p + "/cmdline").Replace('\0', ' ').Contains(Path.Combine(dir, "FocusVeil.exe") + " --settings"); }
             catch (IOException) { return false; }
-        });
-        Assert.NotNull(app);
-        Process.GetProcessById(int.Parse(Path.GetFileName(app))).Kill();
+        }).ToArray();
+        Assert.Equal(2, apps.Length);
+        foreach (string app in apps) Process.GetProcessById(int.Parse(Path.GetFileName(app))).Kill();
     }
 
     [Fact]
