@@ -7,5 +7,10 @@ Remove-Item -Path 'HKCU:\Software\Microsoft\Windows\CurrentVersion\Uninstall\Foc
 $programs = [Environment]::GetFolderPath('Programs')
 if ($programs) { Remove-Item -LiteralPath (Join-Path $programs 'FocusVeil.lnk') }
 Set-Location -LiteralPath ([IO.Path]::GetTempPath())
-Remove-Item -LiteralPath $PSScriptRoot -Recurse -Force
+# Only the installer's own files go, then the folders left empty: the folder may hold other files.
+$files = 'FocusVeil.exe', 'FocusVeilUpdater.exe', 'FocusVeilRollback.exe', 'VisualDesktopSemanticHelperV4.exe', 'Uninstall.ps1', 'LEGAL/EULA.txt', 'LEGAL/TERMS_OF_SALE.txt', 'LEGAL/REFUND_POLICY.txt', 'LEGAL/PRIVACY_POLICY.txt', 'LEGAL/SELLER_INFORMATION.txt'
+foreach ($file in $files) { Remove-Item -LiteralPath (Join-Path $PSScriptRoot $file) -Force }
+foreach ($folder in (Join-Path $PSScriptRoot 'LEGAL'), $PSScriptRoot) {
+    if (-not (Get-ChildItem -LiteralPath $folder -Force)) { Remove-Item -LiteralPath $folder -Force }
+}
 exit 0

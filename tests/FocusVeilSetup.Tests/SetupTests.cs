@@ -195,9 +195,17 @@ public class SetupTests
     [Fact]
     public void UninstallScriptRemovesTheInstallFolder()
     {
-        string home = NewFolder(), dir = Path.Combine(home, "FocusVeil");
+        string home = NewFolder(), dir = Path.Combine(home, "FocusVeil"), notes = Path.Combine(dir, "notes.txt");
+        string uninstall = "-NoProfile -ExecutionPolicy Bypass -File \"" + Path.Combine(dir, "Uninstall.ps1") + "\"";
+        // A folder that also holds the user's own files keeps them, and loses only the installer's.
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(notes, "mine");
         Assert.Equal(0, Run(home, "mono", Setup + " --silent --install-dir=" + dir));
-        Assert.Equal(0, Run(home, "pwsh", "-NoProfile -ExecutionPolicy Bypass -File \"" + Path.Combine(dir, "Uninstall.ps1") + "\""));
+        Assert.Equal(0, Run(home, "pwsh", uninstall));
+        Assert.Equal(new[] { notes }, Directory.GetFileSystemEntries(dir));
+        File.Delete(notes);
+        Assert.Equal(0, Run(home, "mono", Setup + " --silent --install-dir=" + dir));
+        Assert.Equal(0, Run(home, "pwsh", uninstall));
         Assert.False(Directory.Exists(dir));
     }
 }
