@@ -297,10 +297,10 @@ internal class SetupForm : Form
             bool startup = !explicitDir && !string.IsNullOrWhiteSpace(oldDir) && StartupEnabled();
             ConfigureStartup(appDir, startup);
             RegisterInstall(appDir);
-            // The old folder is removed only when no directory was requested and the resolved
+            // The old install is removed only when no directory was requested and the resolved
             // target differs from it. Comparison is case-insensitive and ignores a trailing
             // separator. A failed delete is ignored.
-            if (!explicitDir && !string.IsNullOrWhiteSpace(oldDir)) { string oldFull = Path.GetFullPath(oldDir).TrimEnd(Path.DirectorySeparatorChar), newFull = appDir.TrimEnd(Path.DirectorySeparatorChar); if (!string.Equals(oldFull, newFull, StringComparison.OrdinalIgnoreCase)) try { if (Directory.Exists(oldDir)) Directory.Delete(oldDir, true); } catch { } }
+            if (!explicitDir && !string.IsNullOrWhiteSpace(oldDir)) { string oldFull = Path.GetFullPath(oldDir).TrimEnd(Path.DirectorySeparatorChar), newFull = appDir.TrimEnd(Path.DirectorySeparatorChar); if (!string.Equals(oldFull, newFull, StringComparison.OrdinalIgnoreCase)) try { if (Directory.Exists(oldDir)) RemovePayload(oldDir); } catch { } }
             // Exit codes: 32 for a bad path, 31 when the main exe is missing afterwards, 30 for
             // any other failure, 0 for success.
             if (!File.Exists(Path.Combine(appDir, "FocusVeil.exe"))) return 31;
