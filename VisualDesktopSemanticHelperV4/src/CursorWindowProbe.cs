@@ -49,14 +49,14 @@ internal class CursorWindowProbe {
     static bool IsControlType(ControlType t) { return t == ControlType.Button || t == ControlType.Edit || t == ControlType.ComboBox || t == ControlType.ListItem || t == ControlType.MenuItem || t == ControlType.TabItem || t == ControlType.CheckBox || t == ControlType.RadioButton || t == ControlType.Slider || t == ControlType.TreeItem || t == ControlType.DataItem || t == ControlType.Hyperlink || t == ControlType.ToolBar || t == ControlType.HeaderItem; }
     static bool IsTextType(ControlType t) { return t == ControlType.Text || t == ControlType.Document; }
     static int ClassifyStructure(AutomationElement e, double sa, out Rect rr) {
-        rr = Rect.Empty; try { TreeWalker w = TreeWalker.RawViewWalker; AutomationElement bo = null, tx = null, gp = null;
-            // Walks up at most 5 ancestors. The outermost qualifying control wins (bo is
+        rr = Rect.Empty; try { TreeWalker w = TreeWalker.RawViewWalker; AutomationElement control = null, text = null, group = null;
+            // Walks up at most 5 ancestors. The outermost qualifying control wins (control is
             // overwritten), while the innermost text or group is kept (set only while null).
-            for (int d = 0; e != null && d < 5; d++) { Rect r = e.Current.BoundingRectangle; ControlType t = e.Current.ControlType; double area = r.IsEmpty ? 0 : r.Width * r.Height; if (IsControlType(t) && area > 400 && area < sa * .38) bo = e; if (IsTextType(t) && area > 250 && area < sa * .42 && tx == null) tx = e; if (t == ControlType.Group || t == ControlType.Pane || t == ControlType.Custom) if (area > 2500 && area < sa * .22 && gp == null) gp = e; e = w.GetParent(e); }
+            for (int d = 0; e != null && d < 5; d++) { Rect r = e.Current.BoundingRectangle; ControlType t = e.Current.ControlType; double area = r.IsEmpty ? 0 : r.Width * r.Height; if (IsControlType(t) && area > 400 && area < sa * .38) control = e; if (IsTextType(t) && area > 250 && area < sa * .42 && text == null) text = e; if (t == ControlType.Group || t == ControlType.Pane || t == ControlType.Custom) if (area > 2500 && area < sa * .22 && group == null) group = e; e = w.GetParent(e); }
             // A candidate covering more than 18% of the screen area is rejected even though the
             // walk allowed up to 38%. For example, on 1920x1080 the limit is about 373,000 square
             // pixels.
-            AutomationElement s = bo ?? tx ?? gp; if (s == null) return 0; rr = s.Current.BoundingRectangle; if (rr.IsEmpty) return 0; double z = rr.Width * rr.Height; if (z > sa * .18) return 0;
+            AutomationElement s = control ?? text ?? group; if (s == null) return 0; rr = s.Current.BoundingRectangle; if (rr.IsEmpty) return 0; double z = rr.Width * rr.Height; if (z > sa * .18) return 0;
             // Returns 0 for none, 2 for a control or group, 3 for text; any exception also yields
             // 0.
             return IsControlType(s.Current.ControlType) ? 2 : IsTextType(s.Current.ControlType) ? 3 : 2;
@@ -85,11 +85,11 @@ internal class CursorWindowProbe {
         // Offset 40 mirrors the ok flag as a float, and offset 88 does the same for wOk.
         v.Write(12, ok); v.Write(16, k); v.Write(24, (float)r.Left); v.Write(28, (float)r.Top); v.Write(32, (float)r.Right); v.Write(36, (float)r.Bottom); v.Write(40, ok != 0 ? 1f : 0f);
         v.Write(64, wOk); v.Write(72, (float)wr.Left); v.Write(76, (float)wr.Top); v.Write(80, (float)wr.Right); v.Write(84, (float)wr.Bottom); v.Write(88, wOk != 0 ? 1f : 0f);
-        double[] theseSelections = SelectionRects(); int theseCount = Math.Min(16, theseSelections.Length / 4); v.Write(92, theseCount);
+        double[] selections = SelectionRects(); int count = Math.Min(16, selections.Length / 4); v.Write(92, count);
         // Slots start at 96 and are 16 bytes each, so 16 slots end at 352, where the focus block
         // begins. Width and height are converted to right and bottom.
-        for (int i = 0; i < theseCount; i++) { int theseOffset = 96 + i * 16; v.Write(theseOffset, (float)theseSelections[i * 4]); v.Write(theseOffset + 4, (float)theseSelections[i * 4 + 1]); v.Write(theseOffset + 8, (float)(theseSelections[i * 4] + theseSelections[i * 4 + 2])); v.Write(theseOffset + 12, (float)(theseSelections[i * 4 + 1] + theseSelections[i * 4 + 3])); }
-        Rect theseFocus; bool theseFocusOk = FocusedEditRect(out theseFocus); v.Write(352, theseFocusOk ? 1 : 0); v.Write(356, theseFocusOk ? (float)theseFocus.Left : 0f); v.Write(360, theseFocusOk ? (float)theseFocus.Top : 0f); v.Write(364, theseFocusOk ? (float)theseFocus.Right : 0f); v.Write(368, theseFocusOk ? (float)theseFocus.Bottom : 0f);
+        for (int i = 0; i < count; i++) { int offset = 96 + i * 16; v.Write(offset, (float)selections[i * 4]); v.Write(offset + 4, (float)selections[i * 4 + 1]); v.Write(offset + 8, (float)(selections[i * 4] + selections[i * 4 + 2])); v.Write(offset + 12, (float)(selections[i * 4 + 1] + selections[i * 4 + 3])); }
+        Rect focus; bool focusOk = FocusedEditRect(out focus); v.Write(352, focusOk ? 1 : 0); v.Write(356, focusOk ? (float)focus.Left : 0f); v.Write(360, focusOk ? (float)focus.Top : 0f); v.Write(364, focusOk ? (float)focus.Right : 0f); v.Write(368, focusOk ? (float)focus.Bottom : 0f);
         // The sequence counter is written only after every payload field and a full barrier, so a
         // reader that sees a new value at offset 8 also sees the fields written before it.
         Thread.MemoryBarrier(); v.Write(8, ++s);
