@@ -34,7 +34,7 @@ internal class SetupForm : Form
         BackColor = Color.FromArgb(245, 250, 253);
 
         Label title = new Label();
-        title.Text = "FocusVeil 1.0.3";
+        title.Text = "FocusVeil " + Version;
         title.Left = 28; title.Top = 24; title.Width = 360; title.Height = 34;
         title.Font = new Font("Segoe UI", 18F, FontStyle.Bold);
         title.ForeColor = Color.FromArgb(10, 31, 64);
@@ -142,11 +142,11 @@ internal class SetupForm : Form
     /// Kills every process with this name and waits up to 5 seconds for each. Failures are
     /// swallowed so that a process which has already exited or is denied does not stop the install.
     /// </summary>
-    private static void StopProcess(string n)
+    private static void StopProcess(string name)
     {
         try
         {
-            foreach (Process p in Process.GetProcessesByName(n))
+            foreach (Process p in Process.GetProcessesByName(name))
             {
                 try { p.Kill(); p.WaitForExit(5000); } catch { }
                 finally { p.Dispose(); }
@@ -281,7 +281,7 @@ internal class SetupForm : Form
         try
         {
             appDir = explicitDir
-                ? Path.GetFullPath(requestedDir.Trim().Trim(new char[] { '"' }))
+                ? Path.GetFullPath(requestedDir.Trim().Trim('"'))
                 : (string.IsNullOrWhiteSpace(oldDir) ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "FocusVeil") : Path.GetFullPath(oldDir));
         }
         catch { return 32; }
@@ -329,7 +329,7 @@ internal class SetupForm : Form
         string appDir;
         try
         {
-            appDir = Path.GetFullPath(pathBox.Text.Trim().Trim(new char[] { '"' }));
+            appDir = Path.GetFullPath(pathBox.Text.Trim().Trim('"'));
             // An empty box makes GetFullPath throw, which lands in the same warning.
             if (string.IsNullOrWhiteSpace(appDir)) throw new Exception();
         }
@@ -360,7 +360,7 @@ internal class SetupForm : Form
             psi.WorkingDirectory = appDir;
             psi.UseShellExecute = true;
             Process.Start(psi);
-            MessageBox.Show(this, "FocusVeil 1.0.3 已安装。\n\n首次使用可免费体验 7 天，也可以直接激活许可证。\n法律文件已保存到安装目录的 LEGAL 文件夹。", "FocusVeil", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            MessageBox.Show(this, "FocusVeil " + Version + " 已安装。\n\n首次使用可免费体验 7 天，也可以直接激活许可证。\n法律文件已保存到安装目录的 LEGAL 文件夹。", "FocusVeil", MessageBoxButtons.OK, MessageBoxIcon.Information);
             Close();
         }
         catch (Exception ex)
@@ -407,7 +407,7 @@ internal static class Program
         if (args != null)
             foreach (string arg in args)
                 if (string.Equals(arg, "--silent", StringComparison.OrdinalIgnoreCase) || string.Equals(arg, "--quiet", StringComparison.OrdinalIgnoreCase) || string.Equals(arg, "/S", StringComparison.OrdinalIgnoreCase)) silent = true;
-                else if (arg.StartsWith("--install-dir=", StringComparison.OrdinalIgnoreCase)) installDir = arg.Substring("--install-dir=".Length).Trim().Trim(new char[] { '"' });
+                else if (arg.StartsWith("--install-dir=", StringComparison.OrdinalIgnoreCase)) installDir = arg.Substring("--install-dir=".Length).Trim().Trim('"');
         // Silent mode returns InstallSilent's code as the process exit code. The GUI path always
         // returns 0.
         if (silent) return SetupForm.InstallSilent(installDir);
